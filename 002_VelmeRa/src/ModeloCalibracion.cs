@@ -69,8 +69,10 @@ namespace VelmeRa
             else
             {
                 ev.Lut = Ajuste(pasadas, n);
-                // Si la corrección nueva es la misma que ya se midió, otra pasada no daría nada.
-                if (MaxDif(ev.Lut, ult.Lut) < 0.5 / 255) fin = "La corrección ya no cambia con más pasadas";
+                // Si la corrección nueva es la que ya se midió, o la que ya se pidió y Windows
+                // recortó (la recortaría igual), otra pasada no daría nada.
+                if (MaxDif(ev.Lut, ult.Lut) < 0.5 / 255 || MaxDif(ev.Lut, ult.Objetivo) < 0.5 / 255)
+                    fin = "La corrección ya no cambia con más pasadas";
             }
             if (fin != null && !fin.EndsWith("."))
                 fin += ": se guarda la mejor medida, la pasada " + (mejor + 1) + ", con una desviación de " + Pc(devs[mejor]) + ".";
