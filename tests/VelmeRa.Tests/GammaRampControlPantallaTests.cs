@@ -65,5 +65,27 @@ namespace VelmeRa.Tests
             Assert.Equal(0.0, GammaRampControl.PruebaEfecto(true));
             Assert.Equal(65535, Rampa(255, 0));
         }
+
+        [Fact]
+        public void ConUnDriverEstrictoElBarridoDejaLaCorreccionAtenuadaHastaDondeAcepta()
+        {
+            Environment.SetEnvironmentVariable("VELMERA_RAMPA_MAX", "0.02");
+            Assert.True(GammaRampControl.IniciarSesion());
+            // Un panel con el azul más oscuro en los grises (gama 2.6 frente a 2.2), medido en
+            // 17 grises a través de la rampa que hay en pantalla.
+            double[] gamas = { 2.2, 2.2, 2.6 };
+            double[][] m = Enumerable.Range(0, 3).Select(c => Enumerable.Range(0, 17)
+                .Select(L => 0.002 + Math.Pow(Rampa(GammaRampControl.Nivel(L, 17), c) / 65535.0, gamas[c])).ToArray()).ToArray();
+
+            GammaRampControl.Resultado r = GammaRampControl.ConstruirDesdeBarrido(17, m[0], m[1], m[2], false);
+            Assert.True(r.Seguir);
+            Assert.Equal("atenuada", r.Estado);
+            Assert.InRange(r.Atenuacion, 0.2, 0.8);
+            Assert.StartsWith("Windows solo aceptó la corrección recortada a ±5.", r.Motivo);
+            // En pantalla está la corrección recortada: el azul sube casi hasta el tope aceptado.
+            int peor = Enumerable.Range(0, 256).Max(i => Math.Abs(Rampa(i, 2) - i * 257));
+            Assert.InRange(peor, 0.018 * 65535, 0.02 * 65535);
+            Assert.True(Rampa(128, 2) > 128 * 257);
+        }
     }
 }
