@@ -16,7 +16,7 @@ namespace VelmeRa {
   // programas de inicio; lo manda al servidor y muestra la recomendación para
   // el cliente. El servidor responde de forma asíncrona y se consulta con polling.
   internal sealed class FormDiagnosticoIA : Form {
-    private static readonly string[] UrlsBase = { "https://servidor-diagnostico.example", "http://localhost:4380" };
+    internal static readonly string[] UrlsBase = { "https://servidor-diagnostico.example", "http://localhost:4380" };
     /// <summary>
     /// One client is shared by every request from every instance. The 60 s timeout applies to each
     /// single POST, not to the whole wait for the AI.

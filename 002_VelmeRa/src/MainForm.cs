@@ -60,13 +60,109 @@ namespace VelmeRa
         //  Pestaña Diagnóstico
         // ====================================================================
 
+        private static readonly System.Net.Http.HttpClient HttpLog = new System.Net.Http.HttpClient { Timeout = TimeSpan.FromSeconds(60) };
+        private readonly TestTermico testTermico = new TestTermico(60);
+        private System.Collections.Generic.List<SaludDisco> discosAnalizados;
+
         private void ConstruirDiagnostico()
         {
+            var titulo = new Label
+            {
+                Text = "Diagnóstico del equipo", Location = new Point(20, 20), AutoSize = true,
+                Font = new Font("Segoe UI", 14, FontStyle.Bold)
+            };
+            var descripcion = new Label
+            {
+                Text = "Mide el uso de CPU, RAM, disco y GPU y qué programas lo causan, revisa discos, batería, "
+                    + "temperatura y lo que arranca con Windows; el servidor explica por qué el equipo va lento y qué hacer o comprar.",
+                Location = new Point(20, 60), Size = new Size(840, 40), ForeColor = TemaVisual.TextoSecundario
+            };
+            var boton = new Button { Text = "Diagnóstico con IA", Location = new Point(20, 110), Size = new Size(220, 40) };
+            TemaVisual.EstilizarBoton(boton, true);
+            boton.Click += (s, e) => AbrirDiagnosticoIA();
+            tabDiagnostico.Controls.AddRange(new Control[] { titulo, descripcion, boton });
         }
 
+        private void AbrirDiagnosticoIA()
+        {
+            // El celular y el token del usuario vienen de App.config, en lugar del inicio de sesión.
+            using (var f = new FormDiagnosticoIA(testTermico.Ejecutar, () => testTermico.Reporte, () => discosAnalizados,
+                HayBateria(), Ajuste("Celular"), Ajuste("Token"), Application.ProductVersion, RegistrarEnLog))
+            {
+                f.ShowDialog(this);
+                discosAnalizados = f.DiscosAnalizados ?? discosAnalizados;
+            }
+        }
+
+        /// <summary>Hay una batería del sistema (portátil); false si no se puede saber.</summary>
+        private static bool HayBateria()
+        {
+            try
+            {
+                var estado = SystemInformation.PowerStatus.BatteryChargeStatus;
+                return estado != BatteryChargeStatus.Unknown && (estado & BatteryChargeStatus.NoSystemBattery) == 0;
+            }
+            catch (Exception ex)
+            {
+                RegistrarEnLog("DIAGNOSTICO", "ADVERTENCIA", "No se pudo saber si hay batería: " + DescribirExcepcion(ex, 300));
+                return false;
+            }
+        }
+
+        private static string Ajuste(string clave)
+        {
+            return System.Configuration.ConfigurationManager.AppSettings[clave] ?? "";
+        }
+
+        /// <summary>Sube el log del programa con el motivo al servidor de diagnóstico, en segundo plano.</summary>
         internal static void SubirLogIntermedio(string motivo)
         {
-            throw new NotImplementedException("SubirLogIntermedio: issue del diagnóstico con IA");
+            System.Threading.Tasks.Task.Run(() => SubirLogAsync(motivo, FormDiagnosticoIA.UrlsBase));
+        }
+
+        /// <summary>Envía el log a la primera base que lo acepte y devuelve esa base; si ninguna,
+        /// lo deja en el log y devuelve null.</summary>
+        internal static async System.Threading.Tasks.Task<string> SubirLogAsync(string motivo, string[] bases)
+        {
+            string log, ultimo = "";
+            try
+            {
+                using (var fs = new FileStream(RutaLog, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))
+                using (var sr = new StreamReader(fs, Encoding.UTF8)) log = sr.ReadToEnd();
+            }
+            catch (Exception ex)
+            {
+                RegistrarEnLog("LOG", "ADVERTENCIA", "No se pudo leer el log para subirlo: " + DescribirExcepcion(ex, 300));
+                return null;
+            }
+            string json = System.Text.Json.JsonSerializer.Serialize(new { motivo, version = Application.ProductVersion, log });
+            foreach (var b in bases)
+            {
+                try
+                {
+                    var req = new System.Net.Http.HttpRequestMessage(System.Net.Http.HttpMethod.Post, b + "/api/velmera/log")
+                    {
+                        Content = new System.Net.Http.StringContent(json, Encoding.UTF8, "application/json")
+                    };
+                    req.Headers.Add("X-User-Celular", Ajuste("Celular"));
+                    req.Headers.Add("X-User-Token", Ajuste("Token"));
+                    using (var resp = await HttpLog.SendAsync(req))
+                    {
+                        if (resp.IsSuccessStatusCode)
+                        {
+                            RegistrarEnLog("LOG", "OK", "Log subido a " + b + " (" + motivo + ")");
+                            return b;
+                        }
+                        ultimo = b + ": HTTP " + (int)resp.StatusCode;
+                    }
+                }
+                catch (Exception ex)
+                {
+                    ultimo = b + ": " + DescribirExcepcion(ex, 300);
+                }
+            }
+            RegistrarEnLog("LOG", "ADVERTENCIA", "No se pudo subir el log (" + motivo + "): " + ultimo);
+            return null;
         }
 
         // ====================================================================
