@@ -362,8 +362,10 @@ namespace VelmeRa {
       textoResultado = (texto ?? "").Replace("\r\n", "\n").Trim();
       rtbResultado.Clear();
       var colorSeccion = TemaVisual.AcentoCian;
-      using (var fuenteSeccion = new Font("Segoe UI", 11, FontStyle.Bold))
-      using (var fuenteTexto = new Font("Segoe UI", 10)) {
+      // Not disposed: Mono's RichTextBox keeps the Font objects it is given and draws with them later.
+      var fuenteSeccion = new Font("Segoe UI", 11, FontStyle.Bold);
+      var fuenteTexto = new Font("Segoe UI", 10);
+      {
         foreach (var linea in textoResultado.Split('\n')) {
           var limpia = SinEmojis(linea).TrimEnd();
           if (limpia.Length == 0) continue;

@@ -91,6 +91,8 @@ def diagnosticar(d):
                                               "; si el ventilador hace ruido o gira poco, cambiarlo."))
         else:
             resumen.append("En el test térmico el procesador mantuvo su rendimiento (sin frenado por calor).")
+        if t.get("gpu"):
+            resumen.append("GPU en el test térmico: %s." % t.get("gpu"))
 
     inicio = d.get("programas_inicio") or []
     if len(inicio) >= 8:
@@ -99,14 +101,15 @@ def diagnosticar(d):
         hacer.append("Desactive en el Administrador de tareas > Inicio los programas que no hagan falta al encender.")
 
     if falla:
-        resumen.insert(0, "Se encontraron %d problemas que explican la lentitud o ponen en riesgo el equipo." % len(falla))
+        resumen.insert(0, "Se encontró 1 problema que explica la lentitud o pone en riesgo el equipo." if len(falla) == 1
+                       else "Se encontraron %d problemas que explican la lentitud o ponen en riesgo el equipo." % len(falla))
     else:
         resumen.insert(0, "El equipo está sano: en la medición no se encontró nada que lo frene ni lo ponga en riesgo.")
     resumen.append("Medido: CPU %d %% de media (%d núcleos), RAM %d %% de %s GB, %d procesos."
                    % (cpu, nucleos, ram_uso, ram_total, int(num(d.get("procesos_totales"), 0))))
     avisos = d.get("avisos_recoleccion") or []
     if avisos:
-        resumen.append("No se pudo medir: " + "; ".join(avisos) + ".")
+        resumen.append("No se pudo medir: " + "; ".join(a.rstrip(".") for a in avisos) + ".")
 
     cuidados = ["Limpieza interna cada 6 a 12 meses y no tapar las rejillas de ventilación.",
                 "Windows y el antivirus al día; copias de seguridad periódicas de lo importante."]
