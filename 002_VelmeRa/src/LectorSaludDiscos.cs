@@ -47,7 +47,8 @@ namespace VelmeRa
                         int desgaste = Entero(c["Wear"], -1);
                         // El desgaste solo tiene sentido en SSD (los HDD informan 0).
                         d.Vida = d.EsSsd && desgaste >= 0 ? 100 - Math.Min(desgaste, 100) : -1;
-                        d.TemperaturaC = Entero(c["Temperature"], 0) > 0 ? Entero(c["Temperature"], -1) : -1;
+                        int temperatura = Entero(c["Temperature"], 0);
+                        d.TemperaturaC = temperatura > 0 ? temperatura : -1;     // 0 = no la informa
                         d.HorasEncendido = c["PowerOnHours"] != null ? Convert.ToInt64(c["PowerOnHours"]) : -1;
                         errores = Convert.ToInt64(c["ReadErrorsUncorrected"] ?? 0UL) + Convert.ToInt64(c["WriteErrorsUncorrected"] ?? 0UL);
                     }

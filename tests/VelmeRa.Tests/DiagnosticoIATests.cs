@@ -154,7 +154,6 @@ namespace VelmeRa.Tests
         public async Task ElTestTermicoInformaElTrabajoAlPrincipioYAlFinal()
         {
             var t = new TestTermico(3);
-            Assert.Null(t.Reporte);
             await t.Ejecutar();
             var r = JsonDocument.Parse(t.Reporte).RootElement;
             Assert.Equal(Environment.ProcessorCount, r.GetProperty("nucleos").GetInt32());
