@@ -16,7 +16,7 @@ namespace VelmeRa {
   // programas de inicio; lo manda al servidor y muestra la recomendación para
   // el cliente. El servidor responde de forma asíncrona y se consulta con polling.
   internal sealed class FormDiagnosticoIA : Form {
-    private static readonly string[] UrlsBase = { "https://servidor-diagnostico.example", "http://localhost:4380" };
+    internal static readonly string[] UrlsBase = { "https://servidor-diagnostico.example", "http://localhost:4380" };
     /// <summary>
     /// One client is shared by every request from every instance. The 60 s timeout applies to each
     /// single POST, not to the whole wait for the AI.
@@ -362,8 +362,10 @@ namespace VelmeRa {
       textoResultado = (texto ?? "").Replace("\r\n", "\n").Trim();
       rtbResultado.Clear();
       var colorSeccion = TemaVisual.AcentoCian;
-      using (var fuenteSeccion = new Font("Segoe UI", 11, FontStyle.Bold))
-      using (var fuenteTexto = new Font("Segoe UI", 10)) {
+      // Not disposed: Mono's RichTextBox keeps the Font objects it is given and draws with them later.
+      var fuenteSeccion = new Font("Segoe UI", 11, FontStyle.Bold);
+      var fuenteTexto = new Font("Segoe UI", 10);
+      {
         foreach (var linea in textoResultado.Split('\n')) {
           var limpia = SinEmojis(linea).TrimEnd();
           if (limpia.Length == 0) continue;
