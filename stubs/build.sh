@@ -10,3 +10,5 @@ for dir in */; do
     ls "$name"/*.c >/dev/null 2>&1 || continue
     gcc -shared -fPIC -O2 -Wall -o "lib/lib$name.so" "$name"/*.c -lX11 -lpthread -lm
 done
+# El lanzador que prepara el certificado del servidor de colores (stubs/certificado/).
+mcs -nologo -out:lib/VelmeRaCertificado.exe certificado/*.cs

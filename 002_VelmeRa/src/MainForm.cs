@@ -4,6 +4,7 @@ using System.Drawing;
 using System.IO;
 using System.Text;
 using System.Windows.Forms;
+using QRCoder;
 
 namespace VelmeRa
 {
@@ -52,8 +53,121 @@ namespace VelmeRa
         //  Pestaña Colores
         // ====================================================================
 
+        private CalibracionServer servidorColores;
+        private Button btnServidorColores;
+        private PictureBox picQrColores;
+        private TextBox txtEnlaceColores;
+        private Label lblEstadoColores;
+        private ListBox lstMensajesColores;
+
         private void ConstruirColores()
         {
+            var titulo = new Label
+            {
+                Text = "Calibración de colores con el celular",
+                Font = new Font("Segoe UI", 13, FontStyle.Bold),
+                ForeColor = TemaVisual.AcentoCian,
+                Location = new Point(20, 16),
+                AutoSize = true
+            };
+            var ayuda = new Label
+            {
+                Text = "Inicia el servidor y escanea el código QR con el celular (misma red Wi-Fi que el PC).\n"
+                    + "Esc o un clic sobre el patrón cancelan la calibración.",
+                ForeColor = TemaVisual.TextoSecundario,
+                Location = new Point(20, 48),
+                Size = new Size(840, 36)
+            };
+            btnServidorColores = new Button { Text = "Iniciar servidor", Location = new Point(20, 92), Size = new Size(170, 34) };
+            TemaVisual.EstilizarBoton(btnServidorColores, true);
+            btnServidorColores.Click += (s, e) => AlternarServidorColores();
+            var btnRestablecer = new Button { Text = "Restablecer colores", Location = new Point(200, 92), Size = new Size(170, 34) };
+            TemaVisual.EstilizarBoton(btnRestablecer, false);
+            btnRestablecer.Click += (s, e) => lblEstadoColores.Text = CalibracionServer.RestablecerTodo();
+            lblEstadoColores = new Label
+            {
+                ForeColor = TemaVisual.TextoPrincipal,
+                Location = new Point(20, 134),
+                Size = new Size(840, 36)
+            };
+            picQrColores = new PictureBox
+            {
+                Location = new Point(20, 176),
+                Size = new Size(260, 260),
+                SizeMode = PictureBoxSizeMode.Zoom,
+                BackColor = TemaVisual.FondoCard
+            };
+            txtEnlaceColores = new TextBox
+            {
+                Location = new Point(20, 446),
+                Size = new Size(840, 24),
+                ReadOnly = true,
+                BackColor = TemaVisual.FondoCard,
+                ForeColor = TemaVisual.TextoPrincipal,
+                BorderStyle = BorderStyle.FixedSingle
+            };
+            lstMensajesColores = new ListBox
+            {
+                Location = new Point(300, 176),
+                Size = new Size(560, 260),
+                BackColor = TemaVisual.FondoCard,
+                ForeColor = TemaVisual.TextoPrincipal,
+                BorderStyle = BorderStyle.FixedSingle,
+                HorizontalScrollbar = true
+            };
+            tabColores.Controls.AddRange(new Control[] { titulo, ayuda, btnServidorColores, btnRestablecer, lblEstadoColores, picQrColores, txtEnlaceColores, lstMensajesColores });
+            FormClosed += (s, e) => DetenerServidorColores();
+        }
+
+        private void AlternarServidorColores()
+        {
+            if (servidorColores != null)
+            {
+                DetenerServidorColores();
+                return;
+            }
+            var srv = new CalibracionServer(this);
+            srv.AlMensaje = m => BeginInvoke(new Action(() =>
+            {
+                lstMensajesColores.Items.Add(m);
+                lstMensajesColores.TopIndex = lstMensajesColores.Items.Count - 1;
+            }));
+            // Con HDR o la gestión automática del color Windows ignora la corrección: se pide permiso
+            // para apagarlos mientras se calibra.
+            if (DetectorHdr.ModoPrincipal(out _) != ModoColor.Sdr)
+            {
+                srv.PermisoApagarModoColor = MessageBox.Show(this,
+                    "El monitor principal tiene activado el HDR o la gestión automática del color, y con ellos Windows ignora la calibración.\n\n"
+                    + "¿Permites que VelmeRa los apague para calibrar? Si la calibración no termina, se vuelven a encender.",
+                    "Colores", MessageBoxButtons.YesNo, MessageBoxIcon.Question) == DialogResult.Yes;
+            }
+            if (!srv.Iniciar())
+            {
+                lblEstadoColores.Text = "No se pudo iniciar el servidor: " + srv.Motivo;
+                return;
+            }
+            servidorColores = srv;
+            btnServidorColores.Text = "Detener servidor";
+            txtEnlaceColores.Text = srv.UrlQr;
+            using (var qr = new QRCodeGenerator())
+            using (var datos = qr.CreateQrCode(srv.UrlQr, QRCodeGenerator.ECCLevel.M))
+            using (var ms = new MemoryStream(new PngByteQRCode(datos).GetGraphic(8)))
+            using (var img = Image.FromStream(ms))
+            {
+                picQrColores.Image = new Bitmap(img);
+            }
+            lblEstadoColores.Text = "Servidor iniciado: escanea el código QR con el celular.";
+        }
+
+        private void DetenerServidorColores()
+        {
+            if (servidorColores == null) return;
+            servidorColores.Detener();
+            servidorColores = null;
+            btnServidorColores.Text = "Iniciar servidor";
+            txtEnlaceColores.Text = "";
+            picQrColores.Image = null;
+            lblEstadoColores.Text = "Servidor detenido.";
         }
 
         // ====================================================================
