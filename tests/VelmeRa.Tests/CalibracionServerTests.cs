@@ -38,6 +38,7 @@ namespace VelmeRa.Tests
         });
 
         private readonly string _rampa = Path.Combine(Entorno.CarpetaTemporal(), "rampa.txt");
+        private readonly string _color = Entorno.CarpetaTemporal();
         private readonly List<string> _mensajes = new List<string>();
         private readonly Form _dueno;
         private readonly CalibracionServer _srv;
@@ -47,6 +48,8 @@ namespace VelmeRa.Tests
         public CalibracionServerTests()
         {
             Environment.SetEnvironmentVariable("VELMERA_RAMPA_ARCHIVO", _rampa);
+            Environment.SetEnvironmentVariable("VELMERA_DIR_COLOR", _color);
+            Environment.SetEnvironmentVariable("VELMERA_MODO_COLOR", null);
             Environment.SetEnvironmentVariable("NETSH_REGLAS", Path.Combine(Entorno.CarpetaTemporal(), "reglas.txt"));
             _dueno = Dueno.Value;
             _srv = new CalibracionServer(_dueno);
@@ -62,6 +65,7 @@ namespace VelmeRa.Tests
             _srv.Detener();
             GammaRampControl.Restablecer();
             Environment.SetEnvironmentVariable("VELMERA_RAMPA_ARCHIVO", null);
+            Environment.SetEnvironmentVariable("VELMERA_DIR_COLOR", null);
         }
 
         private HttpResponseMessage Get(string ruta)
@@ -73,6 +77,11 @@ namespace VelmeRa.Tests
         {
             HttpResponseMessage r = Get("/api/" + ruta + (ruta.Contains("?") ? "&" : "?") + "t=" + _token);
             Assert.Equal(HttpStatusCode.OK, r.StatusCode);
+            return Texto(r);
+        }
+
+        private static string Texto(HttpResponseMessage r)
+        {
             return r.Content.ReadAsStringAsync().Result;
         }
 
@@ -118,9 +127,11 @@ namespace VelmeRa.Tests
 
             string fin = Api("finish");
             Assert.Contains("\"perfil\":true", fin);
+            Assert.Single(Directory.GetFiles(_color, "VelmeRa*.icm"));
             Assert.False(GammaRampControl.SesionActiva);
             Assert.False(PatronVisible());
             Assert.Contains("\"ok\":true", Api("reset"));
+            Assert.Empty(Directory.GetFiles(_color, "VelmeRa*.icm"));
             Assert.Equal(128 / 255.0, Rampa()[0][128], 4);
         }
 
@@ -129,14 +140,14 @@ namespace VelmeRa.Tests
         {
             HttpResponseMessage api = Get("/api/ping?t=otro");
             Assert.Equal(HttpStatusCode.Forbidden, api.StatusCode);
-            Assert.Equal("{\"ok\":false,\"error\":\"token\"}", api.Content.ReadAsStringAsync().Result);
+            Assert.Equal("{\"ok\":false,\"error\":\"token\"}", Texto(api));
             HttpResponseMessage pagina = Get("/");
             Assert.Equal(HttpStatusCode.Forbidden, pagina.StatusCode);
-            Assert.Contains("Enlace no válido", pagina.Content.ReadAsStringAsync().Result);
+            Assert.Contains("Enlace no válido", Texto(pagina));
             HttpResponseMessage js = Get("/app.js");
             Assert.Equal(HttpStatusCode.OK, js.StatusCode);
             Assert.StartsWith("application/javascript", js.Content.Headers.ContentType.ToString());
-            Assert.Contains("<script>", Get("/?t=" + _token).Content.ReadAsStringAsync().Result);
+            Assert.Contains("<script>", Texto(Get("/?t=" + _token)));
         }
 
         [Fact]
