@@ -75,6 +75,26 @@ namespace VelmeRa
 
         private void ConstruirProbadores()
         {
+            var panel = new FlowLayoutPanel { Dock = DockStyle.Fill, FlowDirection = FlowDirection.TopDown, Padding = new Padding(24) };
+            panel.Controls.Add(NuevoBotonProbador("Probador de teclado", () => new FormProbadorTeclado()));
+            panel.Controls.Add(NuevoBotonProbador("Probador de cámara", () => new FormProbadorCamara()));
+            panel.Controls.Add(NuevoBotonProbador("Reproductor de audio", () => new FormReproductorAudio(RutaDatos)));
+            tabProbadores.Controls.Add(panel);
+        }
+
+        // Cada probador se abre modal: el teclado, la cámara y el alias MCI son de uno en uno.
+        private Button NuevoBotonProbador(string texto, Func<Form> crear)
+        {
+            var boton = new Button { Text = texto, Size = new Size(240, 44), Margin = new Padding(0, 0, 0, 12) };
+            TemaVisual.EstilizarBoton(boton, true);
+            boton.Click += (s, e) =>
+            {
+                using (Form probador = crear())
+                {
+                    probador.ShowDialog(this);
+                }
+            };
+            return boton;
         }
 
         // ====================================================================
