@@ -1,7 +1,7 @@
 /* Reemplazo de Teclado.dll (gancho de teclado de FormProbadorTeclado). IniciarPruebaTeclado(cb)
- * arranca un hilo que consulta el estado del teclado de la pantalla X (XQueryKeymap) cada 10 ms
- * y llama a cb(vk, pulsada) con el código de tecla virtual de Windows de cada tecla que se pulsa
- * o se suelta; DetenerPruebaTeclado() para el hilo. */
+ * arranca un hilo que consulta el estado del teclado de la pantalla X (XQueryKeymap) cada 2 ms
+ * (una pulsación de xdotool key dura unos 6 ms) y llama a cb(vk, pulsada) con el código de tecla
+ * virtual de Windows de cada tecla que se pulsa o se suelta; DetenerPruebaTeclado() para el hilo. */
 #include <X11/Xlib.h>
 #include <X11/XKBlib.h>
 #include <X11/keysym.h>
@@ -66,7 +66,7 @@ static void *Sondear(void *arg)
             if (vk && activo) callback(vk, b != 0);
         }
         memcpy(antes, ahora, sizeof antes);
-        usleep(10000);
+        usleep(2000);
     }
     XCloseDisplay(dpy);
     return NULL;
