@@ -12,6 +12,8 @@ using Xunit;
 namespace VelmeRa.Tests
 {
     // Un formulario mostrado en su propio hilo STA con bucle de mensajes, y sus campos privados.
+    // Las pruebas que muestran ventanas van en la colección "Pantalla": Mono no aguanta varios
+    // hilos de interfaz creando ventanas y fuentes a la vez, y la cámara se lee de la pantalla.
     internal sealed class ProbadorEnHilo : IDisposable
     {
         public const BindingFlags Privado = BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static;
@@ -56,6 +58,7 @@ namespace VelmeRa.Tests
         }
     }
 
+    [Collection("Pantalla")]
     public class ProbadorTecladoTests
     {
         private static void Xdotool(string args)
@@ -101,6 +104,7 @@ namespace VelmeRa.Tests
         }
     }
 
+    [Collection("Pantalla")]
     public class ProbadorCamaraTests
     {
         [Fact]
@@ -111,6 +115,7 @@ namespace VelmeRa.Tests
                 // Si no conecta, el formulario pone el identificador a cero tras el aviso.
                 Assert.NotEqual(IntPtr.Zero, v.Campo<IntPtr>("hWndC"));
                 var caja = v.Campo<PictureBox>("pictureBoxCamara");
+                v.En(() => { v.Form.BringToFront(); return 0; });
                 Rectangle r = v.En(() => caja.RectangleToScreen(new Rectangle(0, 0, 200, 100)));
                 Func<Bitmap> captura = () =>
                 {
@@ -134,6 +139,7 @@ namespace VelmeRa.Tests
         }
     }
 
+    [Collection("Pantalla")]
     public class ReproductorAudioTests
     {
         private static long Posicion()
