@@ -17,26 +17,6 @@ namespace VelmeRa.Tests
     [Collection("Pantalla")]
     public class CalibracionServerTests : IDisposable
     {
-        // Un solo hilo de ventanas para todas las pruebas (con Mono, el bucle de un segundo hilo no
-        // terminaba con ExitThread).
-        private static readonly Lazy<Form> Dueno = new Lazy<Form>(() =>
-        {
-            CertificadoOpenssl.Preparar(typeof(CalibracionServer).Assembly);
-            Form dueno = null;
-            var listo = new ManualResetEventSlim();
-            var hilo = new Thread(() =>
-            {
-                dueno = new Form();
-                IntPtr h = dueno.Handle;
-                listo.Set();
-                Application.Run();
-            }) { IsBackground = true };
-            hilo.SetApartmentState(ApartmentState.STA);
-            hilo.Start();
-            listo.Wait();
-            return dueno;
-        });
-
         private readonly string _rampa = Path.Combine(Entorno.CarpetaTemporal(), "rampa.txt");
         private readonly string _color = Entorno.CarpetaTemporal();
         private readonly List<string> _mensajes = new List<string>();
@@ -51,7 +31,8 @@ namespace VelmeRa.Tests
             Environment.SetEnvironmentVariable("VELMERA_DIR_COLOR", _color);
             Environment.SetEnvironmentVariable("VELMERA_MODO_COLOR", null);
             Environment.SetEnvironmentVariable("NETSH_REGLAS", Path.Combine(Entorno.CarpetaTemporal(), "reglas.txt"));
-            _dueno = Dueno.Value;
+            CertificadoOpenssl.Preparar(typeof(CalibracionServer).Assembly);
+            _dueno = HiloUI.Dueno;
             _srv = new CalibracionServer(_dueno);
             _srv.AlMensaje = m => { lock (_mensajes) _mensajes.Add(m); };
             Assert.True(_srv.Iniciar(), _srv.Motivo);

@@ -63,28 +63,17 @@ namespace VelmeRa.Tests
             LectorSaludDiscos.Evaluar(disco, 0, 3);
             using (var srv = new ServidorDiagnostico("clave"))
             {
-                string texto = null;
-                Exception error = null;
-                var hilo = new Thread(() =>
+                var form = HiloUI.En(() =>
                 {
-                    try
-                    {
-                        var form = new FormDiagnosticoIA(null, () => "{\"se_frena\":true,\"caida_porcentaje\":25}",
-                            () => new List<SaludDisco> { disco }, false, "5550001234", "clave", "1.2.3", (s, e, d) => { }, new[] { srv.Url });
-                        form.Shown += async (s, e) =>
-                        {
-                            await (Task)typeof(FormDiagnosticoIA).GetMethod("IniciarAsync", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(form, null);
-                            texto = Campo<RichTextBox>(form, "rtbResultado").Text;
-                            form.Close();
-                        };
-                        Application.Run(form);
-                    }
-                    catch (Exception ex) { error = ex; }
+                    var f = new FormDiagnosticoIA(null, () => "{\"se_frena\":true,\"caida_porcentaje\":25}",
+                        () => new List<SaludDisco> { disco }, false, "5550001234", "clave", "1.2.3", (s, e, d) => { }, new[] { srv.Url });
+                    f.Show();
+                    return f;
                 });
-                hilo.SetApartmentState(ApartmentState.STA);
-                hilo.Start();
-                Assert.True(hilo.Join(40000), "el diagnóstico no terminó");
-                Assert.Null(error);
+                var tarea = HiloUI.En(() => (Task)typeof(FormDiagnosticoIA).GetMethod("IniciarAsync", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(form, null));
+                Assert.True(tarea.Wait(40000), "el diagnóstico no terminó");
+                string texto = HiloUI.En(() => Campo<RichTextBox>(form, "rtbResultado").Text);
+                HiloUI.En(() => { form.Close(); return 0; });
 
                 // Lo que se envió: {"datos": ...} en snake_case, con lo medido, el disco y el térmico.
                 var raiz = srv.Recibido("diagnostico-");

@@ -2,6 +2,10 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using Xunit;
+
+// Mono no aguanta varios hilos de interfaz a la vez: las pruebas van de una en una.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace VelmeRa.Tests
 {

@@ -11,30 +11,23 @@ using Xunit;
 
 namespace VelmeRa.Tests
 {
-    // Un formulario mostrado en su propio hilo STA con bucle de mensajes, y sus campos privados.
-    // Las pruebas que muestran ventanas van en la colección "Pantalla": Mono no aguanta varios
-    // hilos de interfaz creando ventanas y fuentes a la vez, y la cámara se lee de la pantalla.
+    // Un formulario mostrado en el hilo de ventanas de las pruebas, y sus campos privados.
     internal sealed class ProbadorEnHilo : IDisposable
     {
         public const BindingFlags Privado = BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static;
         public readonly Form Form;
-        private readonly Thread hilo;
 
         public ProbadorEnHilo(Func<Form> crear)
         {
             var mostrado = new ManualResetEventSlim();
-            Form f = null;
-            hilo = new Thread(() =>
+            Form = HiloUI.En(() =>
             {
-                f = crear();
+                Form f = crear();
                 f.Shown += (s, e) => mostrado.Set();
-                Application.Run(f);
+                f.Show();
+                return f;
             });
-            hilo.SetApartmentState(ApartmentState.STA);
-            hilo.IsBackground = true;
-            hilo.Start();
             Assert.True(mostrado.Wait(30000), "el formulario no llegó a mostrarse");
-            Form = f;
         }
 
         public T En<T>(Func<T> f) => (T)Form.Invoke(f);
@@ -54,7 +47,6 @@ namespace VelmeRa.Tests
         public void Dispose()
         {
             Form.Invoke(new Action(Form.Close));
-            hilo.Join(10000);
         }
     }
 
@@ -95,12 +87,16 @@ namespace VelmeRa.Tests
         [InlineData(0xBD, "Key_Slash", "Key_Minus")]
         public void LosSignosDependenDeLaDistribucion(int vk, string es, string us)
         {
-            using (var f = new FormProbadorTeclado())
+            MethodInfo obtener = typeof(FormProbadorTeclado).GetMethod("ObtenerIdBoton", ProbadorEnHilo.Privado);
+            HiloUI.En(() =>
             {
-                MethodInfo obtener = typeof(FormProbadorTeclado).GetMethod("ObtenerIdBoton", ProbadorEnHilo.Privado);
-                Assert.Equal(es, obtener.Invoke(f, new object[] { vk, "ES" }));
-                Assert.Equal(us, obtener.Invoke(f, new object[] { vk, "EN" }));
-            }
+                using (var f = new FormProbadorTeclado())
+                {
+                    Assert.Equal(es, obtener.Invoke(f, new object[] { vk, "ES" }));
+                    Assert.Equal(us, obtener.Invoke(f, new object[] { vk, "EN" }));
+                }
+                return 0;
+            });
         }
     }
 
