@@ -14,7 +14,6 @@ namespace VelmeRa.Tests
     // El servidor de colores de verdad, por HTTPS en este proceso: el dueño es un Form con su
     // bucle de mensajes en un hilo STA, el certificado lo pone stubs/certificado, la rampa es la
     // de stubs/gdi32 (escrita en VELMERA_RAMPA_ARCHIVO) y netsh el de stubs/bin.
-    [Collection("Pantalla")]
     public class CalibracionServerTests : IDisposable
     {
         private readonly string _rampa = Path.Combine(Entorno.CarpetaTemporal(), "rampa.txt");

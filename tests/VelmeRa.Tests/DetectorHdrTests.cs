@@ -6,7 +6,6 @@ namespace VelmeRa.Tests
 {
     // DetectorHdr sobre el reemplazo de DisplayConfig (stubs/user32/pantalla.c), cuyo modo de
     // color es VELMERA_MODO_COLOR.
-    [Collection("Pantalla")]
     public class DetectorHdrTests : IDisposable
     {
         private readonly string _rutaAntes = DetectorHdr.RutaRegistro;

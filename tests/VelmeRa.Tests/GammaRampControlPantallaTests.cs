@@ -7,7 +7,6 @@ namespace VelmeRa.Tests
 {
     // La sesión de calibración sobre el reemplazo de la rampa (stubs/gdi32), que escribe la
     // rampa aceptada en VELMERA_RAMPA_ARCHIVO.
-    [Collection("Pantalla")]
     public class GammaRampControlPantallaTests : IDisposable
     {
         private readonly string _archivo = Path.Combine(Entorno.CarpetaTemporal(), "rampa.txt");

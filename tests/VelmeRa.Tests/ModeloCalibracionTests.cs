@@ -9,7 +9,6 @@ namespace VelmeRa.Tests
 {
     // El modelo de la calibración sobre un panel simulado: cada canal responde con su gama a la
     // rampa que hay en pantalla (la del reemplazo de gdi32, que la deja en VELMERA_RAMPA_ARCHIVO).
-    [Collection("Pantalla")]
     public class ModeloCalibracionTests : IDisposable
     {
         private const int N = 9;

@@ -7,7 +7,6 @@ namespace VelmeRa.Tests
 {
     // Perfil ICC de la calibración sobre el reemplazo de mscms, con la carpeta de color en una
     // carpeta temporal propia de cada prueba.
-    [Collection("Pantalla")]
     public class PerfilColorIccTests
     {
         private readonly string _carpeta = Entorno.CarpetaTemporal();

@@ -50,7 +50,6 @@ namespace VelmeRa.Tests
         }
     }
 
-    [Collection("Pantalla")]
     public class ProbadorTecladoTests
     {
         private static void Xdotool(string args)
@@ -100,7 +99,6 @@ namespace VelmeRa.Tests
         }
     }
 
-    [Collection("Pantalla")]
     public class ProbadorCamaraTests
     {
         [Fact]
@@ -135,7 +133,6 @@ namespace VelmeRa.Tests
         }
     }
 
-    [Collection("Pantalla")]
     public class ReproductorAudioTests
     {
         private static long Posicion()
