@@ -127,6 +127,7 @@ long capMensajeVentana(void *hwnd, unsigned int msg, long wParam, long lParam)
     case WM_CAP_DRIVER_DISCONNECT:
         PararVista(c);
         c->conectada = 0;
+        c->win = 0; /* la ventana X se va con su padre; el hueco queda para la próxima */
         return 1;
     case WM_CAP_SET_PREVIEWRATE:
         c->intervalo = (int)wParam;
