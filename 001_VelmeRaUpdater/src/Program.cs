@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Net.Http;
+using System.Security.Cryptography;
 using System.Threading.Tasks;
 
 namespace VelmeRaUpdater
@@ -21,10 +22,12 @@ namespace VelmeRaUpdater
                 // La ruta actual de ejecución de VelmeRa
                 string rutaDestinoFinal = args.Length > 0 ? args[0].Replace("\"", "").Trim() : AppDomain.CurrentDomain.BaseDirectory;
                 string urlDescargaZip = args.Length > 1 ? args[1].Replace("\"", "").Trim() : "";
+                // El SHA-256 de la versión publicada, que quien llama da junto con la URL
+                string sha256Esperado = args.Length > 2 ? args[2].Replace("\"", "").Trim() : "";
 
-                if (string.IsNullOrEmpty(urlDescargaZip))
+                if (string.IsNullOrEmpty(urlDescargaZip) || string.IsNullOrEmpty(sha256Esperado))
                 {
-                    EscribirLog("[!] ERROR CRÍTICO: No se proporcionó la URL de descarga.");
+                    EscribirLog("[!] ERROR CRÍTICO: No se proporcionó la URL de descarga o su SHA-256.");
                     FinalizarConError();
                     return;
                 }
@@ -86,6 +89,21 @@ namespace VelmeRaUpdater
 
                 FileInfo fi = new FileInfo(zipPath);
                 EscribirLog($"[+] Descarga completada. Tamaño: {fi.Length / 1024 / 1024} MB.");
+
+                // Solo se instala la versión publicada: la descarga debe tener el SHA-256 esperado
+                string sha256Descarga;
+                using (var sha = SHA256.Create())
+                using (var fs = File.OpenRead(zipPath))
+                {
+                    sha256Descarga = BitConverter.ToString(sha.ComputeHash(fs)).Replace("-", "");
+                }
+                if (!sha256Descarga.Equals(sha256Esperado, StringComparison.OrdinalIgnoreCase))
+                {
+                    File.Delete(zipPath);
+                    EscribirLog($"[!] ERROR CRÍTICO: La descarga no coincide con el SHA-256 esperado ({sha256Descarga}). VelmeRa.exe no se reemplazó.");
+                    FinalizarConError();
+                    return;
+                }
 
                 // 4. Reemplazar el Ejecutable (la descarga ya es directamente el EXE)
                 EscribirLog("[*] Preparando reemplazo de archivo ejecutable...");

@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Security.Cryptography;
 using System.Threading;
 using Xunit;
 
@@ -45,6 +46,11 @@ namespace VelmeRa.Tests
             public void Dispose() { _http.Close(); }
         }
 
+        private static string Sha256(byte[] datos)
+        {
+            using (var sha = SHA256.Create()) return BitConverter.ToString(sha.ComputeHash(datos)).Replace("-", "");
+        }
+
         private static void Actualizar(string carpeta, string url, string home)
         {
             var psi = Entorno.ConStubs("mono", "\"" + Entorno.Exe("001_VelmeRaUpdater", "VelmeRaUpdater.exe") + "\" \"" + carpeta + "\" " + url);
@@ -69,7 +75,7 @@ namespace VelmeRa.Tests
             {
                 using (var srv = new Servidor(nueva))
                 {
-                    Actualizar(carpeta, srv.Url, home);
+                    Actualizar(carpeta, srv.Url + " " + Sha256(nueva).ToLowerInvariant(), home);
                     Assert.Equal(1, srv.Peticiones);
                 }
                 Assert.Equal(nueva, File.ReadAllBytes(Path.Combine(carpeta, "VelmeRa.exe")));
@@ -92,11 +98,29 @@ namespace VelmeRa.Tests
             string carpeta = Entorno.CarpetaTemporal();
             using (var srv = new Servidor(new byte[] { 1, 2, 3 }))
             {
-                Actualizar(carpeta, srv.Url, Entorno.CarpetaTemporal());
+                Actualizar(carpeta, srv.Url + " " + Sha256(new byte[] { 1, 2, 3 }), Entorno.CarpetaTemporal());
                 Assert.Equal(0, srv.Peticiones);
             }
             Assert.False(File.Exists(Path.Combine(carpeta, "VelmeRa.exe")));
             Assert.Contains("No se encontró VelmeRa.exe", File.ReadAllText(Path.Combine(carpeta, "VelmeRa_Log.txt")));
+        }
+
+        [Fact]
+        public void SinElSha256NoDescargaYSiNoCoincideNoReemplaza()
+        {
+            string carpeta = Entorno.CarpetaTemporal(), vieja = Path.Combine(carpeta, "VelmeRa.exe");
+            File.WriteAllText(vieja, "versión vieja");
+            using (var srv = new Servidor(new byte[] { 1, 2, 3 }))
+            {
+                Actualizar(carpeta, srv.Url, Entorno.CarpetaTemporal());
+                Assert.Equal(0, srv.Peticiones);
+                Actualizar(carpeta, srv.Url + " " + Sha256(new byte[] { 1, 2, 4 }), Entorno.CarpetaTemporal());
+                Assert.Equal(1, srv.Peticiones);
+            }
+            Assert.Equal("versión vieja", File.ReadAllText(vieja));
+            string log = File.ReadAllText(Path.Combine(carpeta, "VelmeRa_Log.txt"));
+            Assert.Contains("no coincide con el SHA-256 esperado", log);
+            Assert.DoesNotContain("Reemplazo exitoso", log);
         }
     }
 }
