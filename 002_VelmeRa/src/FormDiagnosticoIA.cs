@@ -176,6 +176,8 @@ namespace VelmeRa {
         // back through Estado.
         var datos = await Task.Run(() => RecolectorDiagnostico.Recolectar(SegundosMuestreo,
           esLaptop, version, Estado));
+        // If the form was closed during sampling, neither the thermal test nor the upload runs.
+        if (IsDisposed) return;
         if (chkTermico.Checked && ejecutarTestTermico != null) {
           Estado("Test térmico en curso (~1 minuto): CPU y GPU a máxima carga, no use el equipo...");
           try { await ejecutarTestTermico(); }
@@ -208,6 +210,7 @@ namespace VelmeRa {
           json.Length, datos.Cpu?.Uso?.Promedio ?? -1, datos.Ram?.Uso?.Promedio ?? -1, datos.Ram?.TotalGb ?? 0,
           datos.DiscosSalud.Count, datos.ProcesosTotales, string.Join(" | ", datos.AvisosRecoleccion)));
 
+        if (IsDisposed) return;
         Estado("Enviando los datos al servidor...");
         var id = await CrearTrabajoAsync(json);
         // A null id means CrearTrabajoAsync has already shown and logged the reason. The finally

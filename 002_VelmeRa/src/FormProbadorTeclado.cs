@@ -241,12 +241,12 @@ namespace VelmeRa
                         {
                             case 0xC0: return "Key_Ñ";
                             case 0xDC: return "Key_OemTilde";
-                            case 0xBA: return "Key_Quote";
-                            case 0xDB: return "Key_BracketLeft";
+                            case 0xBA: return "Key_BracketLeft";
+                            case 0xDB: return "Key_Minus";
                             case 0xBB: return "Key_BracketRight";
-                            case 0xDD: return "Key_Backslash";
+                            case 0xDD: return "Key_Plus";
                             case 0xBD: return "Key_Slash";
-                            case 0xBF: return "Key_Slash";
+                            case 0xBF: return "Key_Backslash";
                             case 0xDE: return "Key_Quote";
                             // 0xE2 has no button of its own here, so it lights the left Shift.
                             case 0xE2: return "Key_LShift";

@@ -67,7 +67,8 @@ namespace VelmeRa
                         }
                     }
                 }
-                catch { }
+                // A partial file is removed, so the next window extracts the song again.
+                catch { try { File.Delete(mp3Path); } catch { } }
             }
         }
 

@@ -43,6 +43,8 @@ static int CodigoVirtual(Display *dpy, int kc)
     if (ks >= XK_a && ks <= XK_z) return 'A' + (int)(ks - XK_a);
     if (ks >= XK_0 && ks <= XK_9) return '0' + (int)(ks - XK_0);
     if (ks >= XK_F1 && ks <= XK_F24) return 0x70 + (int)(ks - XK_F1);
+    /* en la distribución española (la que tiene ñ) el apóstrofo va a la derecha del 0: VK_OEM_4 */
+    if (ks == XK_apostrophe && XKeysymToKeycode(dpy, XK_ntilde)) return 0xDB;
     for (unsigned i = 0; i < sizeof tabla / sizeof tabla[0]; i++)
         if (tabla[i][0] == ks) return (int)tabla[i][1];
     return 0;

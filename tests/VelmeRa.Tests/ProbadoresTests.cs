@@ -79,11 +79,13 @@ namespace VelmeRa.Tests
 
         [Theory]
         [InlineData(0xC0, "Key_Ñ", "Key_OemTilde")]
-        [InlineData(0xBA, "Key_Quote", "Key_Ñ")]
+        [InlineData(0xBA, "Key_BracketLeft", "Key_Ñ")]
         [InlineData(0xDC, "Key_OemTilde", "Key_Backslash")]
+        [InlineData(0xDB, "Key_Minus", "Key_BracketLeft")]
         [InlineData(0xBB, "Key_BracketRight", "Key_Plus")]
-        [InlineData(0xDD, "Key_Backslash", "Key_BracketRight")]
+        [InlineData(0xDD, "Key_Plus", "Key_BracketRight")]
         [InlineData(0xBD, "Key_Slash", "Key_Minus")]
+        [InlineData(0xBF, "Key_Backslash", "Key_Slash")]
         public void LosSignosDependenDeLaDistribucion(int vk, string es, string us)
         {
             MethodInfo obtener = typeof(FormProbadorTeclado).GetMethod("ObtenerIdBoton", ProbadorEnHilo.Privado);
