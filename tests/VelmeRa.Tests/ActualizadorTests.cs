@@ -53,7 +53,7 @@ namespace VelmeRa.Tests
 
         private static void Actualizar(string carpeta, string url, string home)
         {
-            var psi = Entorno.ConStubs("mono", "\"" + Entorno.Exe("001_VelmeRaUpdater", "VelmeRaUpdater.exe") + "\" \"" + carpeta + "\" " + url);
+            var psi = Entorno.ConStubs("mono", "\"" + Entorno.Exe("VelmeRaUpdater", "VelmeRaUpdater.exe") + "\" \"" + carpeta + "\" " + url);
             psi.EnvironmentVariables["HOME"] = home;
             // La salida no se redirige: la VelmeRa que arranca la heredaría y no se cerraría.
             psi.RedirectStandardOutput = psi.RedirectStandardError = false;
@@ -69,7 +69,7 @@ namespace VelmeRa.Tests
         {
             string carpeta = Entorno.CarpetaTemporal(), home = Entorno.CarpetaTemporal();
             File.WriteAllText(Path.Combine(carpeta, "VelmeRa.exe"), "versión vieja");
-            byte[] nueva = File.ReadAllBytes(Entorno.Exe("002_VelmeRa", "VelmeRa.exe"));
+            byte[] nueva = File.ReadAllBytes(Entorno.Exe("VelmeRa", "VelmeRa.exe"));
             string logNueva = Path.Combine(home, ".config", "Obvero", "VelmeRa", "VelmeRa_Log.txt");
             try
             {
