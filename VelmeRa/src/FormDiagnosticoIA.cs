@@ -219,15 +219,15 @@ namespace VelmeRa {
         // Status must be polled on the same base that accepted the job.
         var bUsada = baseUsada;
         Log("ENVIADO", "Trabajo " + id + " en " + bUsada);
-        var res = await EsperarResultadoAsync(bUsada, id);
-        if (res == null) return;
-        var r = res.Value;
-        var respuesta = Cadena(r, "respuesta");
-        var motor = Cadena(r, "motor");
-        var modelo = Cadena(r, "modelo");
+        var resultado = await EsperarResultadoAsync(bUsada, id);
+        if (resultado == null) return;
+        var raiz = resultado.Value;
+        var respuesta = Cadena(raiz, "respuesta");
+        var motor = Cadena(raiz, "motor");
+        var modelo = Cadena(raiz, "modelo");
         MostrarResultado(respuesta, motor);
         Log("RESULTADO", string.Format("motor={0} modelo={1} segundos_servidor={2} total={3:F0}s error_ia={4}",
-          motor, modelo, Cadena(r, "segundos"), reloj.Elapsed.TotalSeconds, Cadena(r, "error_ia")));
+          motor, modelo, Cadena(raiz, "segundos"), reloj.Elapsed.TotalSeconds, Cadena(raiz, "error_ia")));
         Estado(motor == "lmstudio"
           ? "Diagnóstico listo (" + reloj.Elapsed.TotalSeconds.ToString("F0") + " s). Puede copiarlo para enviárselo al cliente."
           : "La IA no estaba disponible: este es el diagnóstico automático por reglas del taller (mismas recomendaciones, redacción más simple).");
@@ -253,9 +253,9 @@ namespace VelmeRa {
       bool sinRuta = false;
       // Bases are tried in order, and the first one that returns an id wins. A 404 or any other
       // failure moves on to the next base.
-      foreach (var b in urlsBase) {
+      foreach (var urlBase in urlsBase) {
         try {
-          using (var resp = await EnviarAsync(b + "/api/velmera/diagnostico_ia", json)) {
+          using (var resp = await EnviarAsync(urlBase + "/api/velmera/diagnostico_ia", json)) {
             var cuerpo = await resp.Content.ReadAsStringAsync();
             if (resp.StatusCode == HttpStatusCode.NotFound) {
               sinRuta = true;
@@ -274,10 +274,10 @@ namespace VelmeRa {
               continue;
             }
             using (var doc = JsonDocument.Parse(cuerpo)) {
-              var dato = Cadena(doc.RootElement, "id");
-              if (string.IsNullOrEmpty(dato)) { ultimoDetalle = "respuesta sin id"; continue; }
-              baseUsada = b;
-              return dato;
+              var idTrabajo = Cadena(doc.RootElement, "id");
+              if (string.IsNullOrEmpty(idTrabajo)) { ultimoDetalle = "respuesta sin id"; continue; }
+              baseUsada = urlBase;
+              return idTrabajo;
             }
           }
         } catch (Exception ex) {
@@ -300,8 +300,7 @@ namespace VelmeRa {
       var jsonId = JsonSerializer.Serialize(new { id = id });
       // The deadline uses wall-clock time: 9 minutes with a 3 s pause before each poll, so at most
       // about 180 polls.
-      var inicio = DateTime.Now;
-      var limite = inicio.AddMinutes(MinutosEsperaIA);
+      var limite = DateTime.Now.AddMinutes(MinutosEsperaIA);
       int fallosSeguidos = 0;
       while (DateTime.Now < limite) {
         await Task.Delay(3000);
@@ -368,30 +367,28 @@ namespace VelmeRa {
       // Not disposed: Mono's RichTextBox keeps the Font objects it is given and draws with them later.
       var fuenteSeccion = new Font("Segoe UI", 11, FontStyle.Bold);
       var fuenteTexto = new Font("Segoe UI", 10);
-      {
-        foreach (var linea in textoResultado.Split('\n')) {
-          var limpia = SinEmojis(linea).TrimEnd();
-          if (limpia.Length == 0) continue;
-          // Headings are matched case-insensitively and ignoring a trailing colon, so "Qué hacer
-          // ahora:" counts as "QUÉ HACER AHORA".
-          bool esSeccion = Secciones.Any(s => string.Equals(s, limpia.Trim().TrimEnd(':'), StringComparison.OrdinalIgnoreCase));
-          // Adds a blank line before each heading except when it is the first text in the box.
-          if (esSeccion && rtbResultado.TextLength > 0) rtbResultado.AppendText("\n");
-          // The caret is moved to the end before setting the font and color, so the formatting
-          // applies to the text appended next.
-          rtbResultado.SelectionStart = rtbResultado.TextLength;
-          rtbResultado.SelectionFont = esSeccion ? fuenteSeccion : fuenteTexto;
-          rtbResultado.SelectionColor = esSeccion ? colorSeccion : TemaVisual.TextoPrincipal;
-          rtbResultado.AppendText(limpia + "\n");
-        }
-        // Any engine other than "lmstudio", including an empty value, is shown as the rule-based
-        // fallback.
-        if (motor != "lmstudio") {
-          rtbResultado.SelectionStart = rtbResultado.TextLength;
-          rtbResultado.SelectionFont = fuenteTexto;
-          rtbResultado.SelectionColor = TemaVisual.TextoSecundario;
-          rtbResultado.AppendText("\n(Diagnóstico automático por reglas: la IA no estaba disponible.)\n");
-        }
+      foreach (var linea in textoResultado.Split('\n')) {
+        var limpia = SinEmojis(linea).TrimEnd();
+        if (limpia.Length == 0) continue;
+        // Headings are matched case-insensitively and ignoring a trailing colon, so "Qué hacer
+        // ahora:" counts as "QUÉ HACER AHORA".
+        bool esSeccion = Secciones.Any(s => string.Equals(s, limpia.Trim().TrimEnd(':'), StringComparison.OrdinalIgnoreCase));
+        // Adds a blank line before each heading except when it is the first text in the box.
+        if (esSeccion && rtbResultado.TextLength > 0) rtbResultado.AppendText("\n");
+        // The caret is moved to the end before setting the font and color, so the formatting
+        // applies to the text appended next.
+        rtbResultado.SelectionStart = rtbResultado.TextLength;
+        rtbResultado.SelectionFont = esSeccion ? fuenteSeccion : fuenteTexto;
+        rtbResultado.SelectionColor = esSeccion ? colorSeccion : TemaVisual.TextoPrincipal;
+        rtbResultado.AppendText(limpia + "\n");
+      }
+      // Any engine other than "lmstudio", including an empty value, is shown as the rule-based
+      // fallback.
+      if (motor != "lmstudio") {
+        rtbResultado.SelectionStart = rtbResultado.TextLength;
+        rtbResultado.SelectionFont = fuenteTexto;
+        rtbResultado.SelectionColor = TemaVisual.TextoSecundario;
+        rtbResultado.AppendText("\n(Diagnóstico automático por reglas: la IA no estaba disponible.)\n");
       }
       // Scrolls back to the top after appending, so the result starts at its first section.
       rtbResultado.SelectionStart = 0;

@@ -96,27 +96,27 @@ namespace VelmeRa
             foreach (var row in rows)
             {
                 double left = 20;
-                foreach (var k in row)
+                foreach (var (id, texto, ancho, hueco, alto) in row)
                 {
                     // Entries with zero or negative width get no button and take up no space in
                     // the row.
-                    if (k.Item3 <= 0) continue;
+                    if (ancho <= 0) continue;
 
-                    // Item4 is an empty gap before the key, measured in key units. Each unit is 45
+                    // hueco is an empty gap before the key, measured in key units. Each unit is 45
                     // px (40 px key plus 5 px spacing), so F1 with a gap of 1.0 starts 45 px after
                     // Esc ends.
-                    left += k.Item4 * (keySize + spacing);
+                    left += hueco * (keySize + spacing);
                     // Wide keys also take in the spacing they cover. For example, Backspace at 2.0
                     // is 2*40 + 1*5 = 85 px, which lines up with two 1.0 keys and their gap.
-                    double w = k.Item3 * keySize + (k.Item3 - 1) * spacing;
-                    // Item5 is the height in rows. NumAdd and NumEnter use 2, giving 85 px, and
+                    double w = ancho * keySize + (ancho - 1) * spacing;
+                    // alto is the height in rows. NumAdd and NumEnter use 2, giving 85 px, and
                     // reach down into the next row. The row below must leave a gap under them:
                     // Num1 has 1.5 before it, and Num4 has 4.0 before it.
-                    double h = k.Item5 * keySize + (k.Item5 - 1) * spacing;
+                    double h = alto * keySize + (alto - 1) * spacing;
 
                     var btn = new Button();
-                    btn.Name = "btn_" + k.Item1;
-                    btn.Text = k.Item2;
+                    btn.Name = "btn_" + id;
+                    btn.Text = texto;
                     btn.Location = new Point((int)Math.Round(left), (int)top);
                     btn.Size = new Size((int)Math.Round(w), (int)Math.Round(h));
                     btn.BackColor = Color.FromArgb(50, 50, 50);
@@ -134,8 +134,7 @@ namespace VelmeRa
                     this.Controls.Add(btn);
                     // The dictionary compares keys case-insensitively, and every lookup also
                     // lowercases, so the id strings only need to match up to case.
-                    string btnKey = k.Item1.ToLower();
-                    _teclasButtons[btnKey] = btn;
+                    _teclasButtons[id.ToLower()] = btn;
                     left += w + spacing;
                 }
                 // Rows are always 45 px apart, whatever keys they hold, so a taller key never
@@ -311,8 +310,7 @@ namespace VelmeRa
                 string fallbackNombre = "btn_" + ((Keys)vkCode).ToString();
                 // Searching child controls too means a button is found even if it is not a direct
                 // child of the form.
-                var controles = this.Controls.Find(fallbackNombre, true);
-                foreach (var control in controles)
+                foreach (var control in this.Controls.Find(fallbackNombre, true))
                 {
                     if (control is Button b)
                     {

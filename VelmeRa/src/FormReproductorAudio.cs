@@ -87,10 +87,9 @@ namespace VelmeRa
 
                 StringBuilder lengthSb = new StringBuilder(128);
                 mciSendString("status cancion length", lengthSb, 128, IntPtr.Zero);
-                int totalMs;
                 // MCI returns the length as text in milliseconds; if parsing fails the seek bar
                 // keeps its designer maximum.
-                if (int.TryParse(lengthSb.ToString(), out totalMs))
+                if (int.TryParse(lengthSb.ToString(), out int totalMs))
                 {
                     trackBarSeek.Maximum = totalMs;
                 }
@@ -138,14 +137,12 @@ namespace VelmeRa
             {
                 StringBuilder posSb = new StringBuilder(128);
                 mciSendString("status cancion position", posSb, 128, IntPtr.Zero);
-                int posMs;
                 // The bound check keeps TrackBar.Value from throwing when the reported position
                 // exceeds the parsed length.
-                if (int.TryParse(posSb.ToString(), out posMs) && posMs <= trackBarSeek.Maximum)
+                if (int.TryParse(posSb.ToString(), out int posMs) && posMs <= trackBarSeek.Maximum)
                 {
                     trackBarSeek.Value = posMs;
-                    TimeSpan ts = TimeSpan.FromMilliseconds(posMs);
-                    lblTiempo.Text = ts.ToString(@"mm\:ss");
+                    lblTiempo.Text = TimeSpan.FromMilliseconds(posMs).ToString(@"mm\:ss");
                 }
             }
         }

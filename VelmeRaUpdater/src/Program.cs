@@ -21,11 +21,11 @@ namespace VelmeRaUpdater
 
                 // La ruta actual de ejecución de VelmeRa
                 string rutaDestinoFinal = args.Length > 0 ? args[0].Replace("\"", "").Trim() : AppDomain.CurrentDomain.BaseDirectory;
-                string urlDescargaZip = args.Length > 1 ? args[1].Replace("\"", "").Trim() : "";
+                string urlDescarga = args.Length > 1 ? args[1].Replace("\"", "").Trim() : "";
                 // El SHA-256 de la versión publicada, que quien llama da junto con la URL
                 string sha256Esperado = args.Length > 2 ? args[2].Replace("\"", "").Trim() : "";
 
-                if (string.IsNullOrEmpty(urlDescargaZip) || string.IsNullOrEmpty(sha256Esperado))
+                if (string.IsNullOrEmpty(urlDescarga) || string.IsNullOrEmpty(sha256Esperado))
                 {
                     EscribirLog("[!] ERROR CRÍTICO: No se proporcionó la URL de descarga o su SHA-256.");
                     FinalizarConError();
@@ -43,7 +43,7 @@ namespace VelmeRaUpdater
                 EscribirLog("   INICIANDO ACTUALIZACIÓN DE VELMERA");
                 EscribirLog("========================================");
                 EscribirLog($"[*] Ruta detectada de instalación: {rutaDestinoFinal}");
-                EscribirLog($"[*] URL de descarga: {urlDescargaZip}");
+                EscribirLog($"[*] URL de descarga: {urlDescarga}");
 
                 // Validar que VelmeRa.exe exista en la ruta indicada (Seguridad)
                 if (!File.Exists(Path.Combine(rutaDestinoFinal, "VelmeRa.exe")))
@@ -54,7 +54,7 @@ namespace VelmeRaUpdater
                 }
 
                 // 1. Definir archivo temporal seguro
-                string zipPath = Path.Combine(Path.GetTempPath(), "update_temp.exe");
+                string rutaTemporal = Path.Combine(Path.GetTempPath(), "update_temp.exe");
 
                 // 2. Matar el programa principal (VelmeRa)
                 EscribirLog("[*] Buscando procesos activos de VelmeRa...");
@@ -77,29 +77,28 @@ namespace VelmeRaUpdater
                 using (HttpClient client = new HttpClient())
                 {
                     client.DefaultRequestHeaders.Add("User-Agent", "VelmeRa-Updater");
-                    var response = await client.GetAsync(urlDescargaZip);
+                    var response = await client.GetAsync(urlDescarga);
                     response.EnsureSuccessStatusCode();
 
-                    EscribirLog($"[*] Descargando actualización...");
-                    using (var fs = new FileStream(zipPath, FileMode.Create, FileAccess.Write, FileShare.None))
+                    EscribirLog("[*] Descargando actualización...");
+                    using (var fs = new FileStream(rutaTemporal, FileMode.Create, FileAccess.Write, FileShare.None))
                     {
                         await response.Content.CopyToAsync(fs);
                     }
                 }
 
-                FileInfo fi = new FileInfo(zipPath);
-                EscribirLog($"[+] Descarga completada. Tamaño: {fi.Length / 1024 / 1024} MB.");
+                EscribirLog($"[+] Descarga completada. Tamaño: {new FileInfo(rutaTemporal).Length / 1024 / 1024} MB.");
 
                 // Solo se instala la versión publicada: la descarga debe tener el SHA-256 esperado
                 string sha256Descarga;
                 using (var sha = SHA256.Create())
-                using (var fs = File.OpenRead(zipPath))
+                using (var fs = File.OpenRead(rutaTemporal))
                 {
                     sha256Descarga = BitConverter.ToString(sha.ComputeHash(fs)).Replace("-", "");
                 }
                 if (!sha256Descarga.Equals(sha256Esperado, StringComparison.OrdinalIgnoreCase))
                 {
-                    File.Delete(zipPath);
+                    File.Delete(rutaTemporal);
                     EscribirLog($"[!] ERROR CRÍTICO: La descarga no coincide con el SHA-256 esperado ({sha256Descarga}). VelmeRa.exe no se reemplazó.");
                     FinalizarConError();
                     return;
@@ -115,9 +114,9 @@ namespace VelmeRaUpdater
                 {
                     File.Delete(rutaEjecutableActual);
                 }
-                File.Move(zipPath, rutaEjecutableActual);
+                File.Move(rutaTemporal, rutaEjecutableActual);
 
-                EscribirLog($"[+] Reemplazo exitoso.");
+                EscribirLog("[+] Reemplazo exitoso.");
 
                 // 5. Reiniciar la aplicación
                 EscribirLog("========================================");
