@@ -39,7 +39,7 @@ namespace VelmeRa
         private static double[][] _objetivo;
 
         // Niveles del barrido de la primera pasada; los siguientes deben tener los mismos.
-        private static int _n;
+        private static int _niveles;
 
         // Hay una corrección aplicada que todavía no se ha medido.
         private static bool _pendiente;
@@ -47,7 +47,7 @@ namespace VelmeRa
         // Atenuación de la última corrección FIJADA (0..1, 1 = la corrección entera). Con ella se
         // pide la siguiente pasada, para medir la respuesta donde de verdad está la pantalla, y se
         // informa de la final. Si Windows no acepta una corrección, queda en lo que sí aceptó.
-        private static double _recorte = 1.0;
+        private static double _atenuacion = 1.0;
 
         // ====================================================================
         //  Tablas y conversiones
@@ -256,11 +256,11 @@ namespace VelmeRa
                 if (!on) return AplicarLutActual() ? 1.0 : 0.0;
 
                 double[] escalones = { 0.80, 0.90 };
-                foreach (double e in escalones)
+                foreach (double factor in escalones)
                 {
                     double[] t = new double[256];
-                    for (int i = 0; i < 256; i++) t[i] = e * i / 255.0;
-                    if (EscribirLut(t, t, t)) return e;
+                    for (int i = 0; i < 256; i++) t[i] = factor * i / 255.0;
+                    if (EscribirLut(t, t, t)) return factor;
                 }
                 // Both darkened ramps were refused, so the session LUT is written back and the
                 // screen is not left in an unknown state.
@@ -290,8 +290,8 @@ namespace VelmeRa
         {
             _pasadas.Clear();
             _objetivo = null;
-            _recorte = 1.0;
-            _n = 0;
+            _atenuacion = 1.0;
+            _niveles = 0;
             _pendiente = false;
         }
 
@@ -398,24 +398,24 @@ namespace VelmeRa
 
         // Los matices opcionales de la pasada: si algo no viene o no cuadra, se ignora y el
         // ajuste sigue sin él.
-        private static void PonerExtras(ModeloCalibracion.Pasada p, Extras ex, int n)
+        private static void PonerExtras(ModeloCalibracion.Pasada p, Extras extras, int n)
         {
-            if (ex == null) return;
-            if (Trio(ex.Se, n, n, false)) p.Se = ex.Se;
+            if (extras == null) return;
+            if (Trio(extras.Se, n, n, false)) p.Se = extras.Se;
             // Weight tables must be strictly positive and have 2 to 64 entries per channel. Later
             // extras are kept only if these are.
-            if (!Trio(ex.W, 2, 64, true)) return;            // de 2 a 64 entradas por canal
-            int b = ex.W[0].Length;
-            if (ex.W[1].Length != b || ex.W[2].Length != b) return;
-            p.W = ex.W;
-            if (Trio(ex.SeW, b, b, false)) p.SeW = ex.SeW;
-            if (!Valido(ex.TW, b, b, false)) return;
+            if (!Trio(extras.W, 2, 64, true)) return;        // de 2 a 64 entradas por canal
+            int b = extras.W[0].Length;
+            if (extras.W[1].Length != b || extras.W[2].Length != b) return;
+            p.W = extras.W;
+            if (Trio(extras.SeW, b, b, false)) p.SeW = extras.SeW;
+            if (!Valido(extras.TW, b, b, false)) return;
             // TW must not decrease. Otherwise TW and TG are both dropped, while W and SeW are
             // kept.
-            for (int i = 1; i < b; i++) if (ex.TW[i] < ex.TW[i - 1]) return;
-            if (!Valido(ex.TG, n, n, false)) return;
-            p.TW = ex.TW;
-            p.TG = ex.TG;
+            for (int i = 1; i < b; i++) if (extras.TW[i] < extras.TW[i - 1]) return;
+            if (!Valido(extras.TG, n, n, false)) return;
+            p.TW = extras.TW;
+            p.TG = extras.TG;
         }
 
         private static bool Trio(double[][] a, int min, int max, bool positivo)
@@ -515,7 +515,7 @@ namespace VelmeRa
         }
 
         // Recorta la corrección a ±D en cada nivel y canal.
-        private static double[][] RecortarLut(double[][] l, double D)
+        private static double[][] RecortarLut(double[][] lut, double D)
         {
             double[][] r = new double[3][];
             for (int c = 0; c < 3; c++)
@@ -523,10 +523,10 @@ namespace VelmeRa
                 r[c] = new double[256];
                 for (int i = 0; i < 256; i++)
                 {
-                    double d = i / 255.0;
+                    double ident = i / 255.0;
                     // Each channel's offset from identity is clipped to ±D. Example: with D = 0.02
                     // at i = 128 (0.502), a request of 0.55 becomes 0.522.
-                    r[c][i] = d + Math.Max(-D, Math.Min(D, l[c][i] - d));
+                    r[c][i] = ident + Math.Max(-D, Math.Min(D, lut[c][i] - ident));
                 }
             }
             return r;
@@ -539,16 +539,16 @@ namespace VelmeRa
             if (!EscribirLut(p.Lut[0], p.Lut[1], p.Lut[2])) { AplicarLutActual(); return false; }
             Poner(p.Lut);
             _objetivo = ModeloCalibracion.Copia(p.Objetivo);
-            _recorte = p.Atenuacion;
+            _atenuacion = p.Atenuacion;
             _pendiente = false;
             return true;
         }
 
-        private static void Poner(double[][] l)
+        private static void Poner(double[][] lut)
         {
             // Copies keep LutR/G/B from sharing arrays with a stored pass or with the model's
             // output.
-            LutR = (double[])l[0].Clone(); LutG = (double[])l[1].Clone(); LutB = (double[])l[2].Clone();
+            LutR = (double[])lut[0].Clone(); LutG = (double[])lut[1].Clone(); LutB = (double[])lut[2].Clone();
         }
 
         // Los n primeros valores del barrido.
@@ -565,7 +565,7 @@ namespace VelmeRa
 
         // Registra la pasada medida, la evalúa con todas las anteriores y, o aplica la corrección
         // para la pasada siguiente, o fija la pasada final.
-        public static Resultado ConstruirDesdeBarrido(int n, double[] mr, double[] mg, double[] mb, bool conHoja, Extras ex = null)
+        public static Resultado ConstruirDesdeBarrido(int n, double[] mr, double[] mg, double[] mb, bool conHoja, Extras extras = null)
         {
             Resultado res = new Resultado();
             lock (Bloqueo)
@@ -584,7 +584,7 @@ namespace VelmeRa
                 }
                 // Every pass must use the same level count, so that ModeloCalibracion can compare
                 // passes level by level.
-                if (_pasadas.Count > 0 && _n != n)
+                if (_pasadas.Count > 0 && _niveles != n)
                 {
                     res.Motivo = "El barrido no tiene los mismos niveles que el primero.";
                     return res;
@@ -609,10 +609,10 @@ namespace VelmeRa
                 // it later.
                 pasada.Lut = new[] { (double[])LutR.Clone(), (double[])LutG.Clone(), (double[])LutB.Clone() };
                 pasada.Objetivo = _objetivo != null ? ModeloCalibracion.Copia(_objetivo) : ModeloCalibracion.Identidad3();
-                pasada.Atenuacion = _recorte;
+                pasada.Atenuacion = _atenuacion;
                 pasada.M = new[] { Primeros(mr, n), Primeros(mg, n), Primeros(mb, n) };
                 pasada.Hoja = conHoja;
-                PonerExtras(pasada, ex, n);
+                PonerExtras(pasada, extras, n);
                 _pasadas.Add(pasada);
 
                 ModeloCalibracion.Evaluacion ev;
@@ -623,15 +623,15 @@ namespace VelmeRa
                 catch (Exception e)
                 {
                     // The pass is taken off again so _pasadas only ever holds passes that
-                    // evaluated. _n and _pendiente are left as they were before this call.
+                    // evaluated. _niveles and _pendiente are left as they were before this call.
                     _pasadas.RemoveAt(_pasadas.Count - 1);
                     res.Motivo = "No se pudo analizar la medición (" + e.GetType().Name + ": " + e.Message + ").";
                     return res;
                 }
 
-                // _n is set only after a successful evaluation, so a rejected first sweep does not
+                // _niveles is set only after a successful evaluation, so a rejected first sweep does not
                 // fix the level count for the session.
-                _n = n;
+                _niveles = n;
                 _pendiente = false;
                 res.Pasada = _pasadas.Count;
                 res.Nativo = _pasadas.Count == 1;
@@ -642,12 +642,11 @@ namespace VelmeRa
 
                 if (ev.Seguir)
                 {
-                    double dAcept, dPide;
-                    double atenuacion = AplicarConRespaldo(ev.Lut, out dAcept, out dPide);
+                    double atenuacion = AplicarConRespaldo(ev.Lut, out double dAcept, out double dPide);
                     if (atenuacion > 0)
                     {
                         _objetivo = ModeloCalibracion.Copia(ev.Lut);
-                        _recorte = atenuacion;
+                        _atenuacion = atenuacion;
                         _pendiente = true;
                         res.Seguir = true;
                         res.Atenuacion = atenuacion;
