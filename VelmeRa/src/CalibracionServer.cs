@@ -117,7 +117,7 @@ namespace VelmeRa
         /// The relay URL carries the same token as the LAN URL. Enrutar checks the token the same
         /// way on both paths.
         /// </summary>
-        public string UrlPuente { get { return "https://puente.example/calib/?t=" + _token; } }
+        public string UrlPuente { get { return HostPuente + "/calib/?t=" + _token; } }
         public string UrlQr { get { return PorPuente ? UrlPuente : UrlLan; } }
 
         /// <summary>
@@ -168,22 +168,22 @@ namespace VelmeRa
                 string notaFirewall;
                 // Failing to open the firewall does not abort start-up. It is only reported,
                 // because a same-machine or already-allowed client may still connect.
-                bool firewall = AbrirFirewall(out notaFirewall);
+                bool firewallAbierto = AbrirFirewall(out notaFirewall);
                 _tcp = null;
                 // The loop takes the first free port from 8443 to 8450. The loop condition stops
                 // as soon as _tcp is set.
                 for (int p = PuertoMin; p <= PuertoMax && _tcp == null; p++) {
                     // ExclusiveAddressUse stops another process from binding the same port
                     // alongside this one. Otherwise the first port would always seem free.
-                    TcpListener l = new TcpListener(IPAddress.Any, p) { ExclusiveAddressUse = true };
+                    TcpListener escucha = new TcpListener(IPAddress.Any, p) { ExclusiveAddressUse = true };
                     try {
-                        l.Start();
-                        _tcp = l;
+                        escucha.Start();
+                        _tcp = escucha;
                         Puerto = p;
                     } catch (SocketException) {
                         // A listener that failed to start is stopped so its socket is released
                         // before the next port is tried.
-                        try { l.Stop(); } catch {}
+                        try { escucha.Stop(); } catch {}
                     }
                 }
                 if (_tcp == null) {
@@ -204,7 +204,7 @@ namespace VelmeRa
                 // The connection log is cleared so each start announces the phone again.
                 lock (_ipsVistas) { _ipsVistas.Clear(); }
                 _run = true;
-                _hilo = new Thread(Loop) { IsBackground = true, Name = "VelmeRa-Colores" };
+                _hilo = new Thread(BucleAceptar) { IsBackground = true, Name = "VelmeRa-Colores" };
                 _hilo.Start();
                 // The watchdog ticks every 2 s. Its resolution is enough against the 20 s
                 // inactivity limit.
@@ -212,7 +212,7 @@ namespace VelmeRa
                 List<string> otras = ips.Where(x => x != principal).ToList();
                 Log("OK", "Servidor de colores iniciado en " + principal + ":" + Puerto.ToString()
                     + (otras.Count > 0 ? " (otras IP del PC: " + string.Join(", ", otras) + ")" : "")
-                    + (firewall ? "; firewall abierto solo para la red local" : "; NO se pudo abrir el firewall, el celular quizá no conecte")
+                    + (firewallAbierto ? "; firewall abierto solo para la red local" : "; NO se pudo abrir el firewall, el celular quizá no conecte")
                     + notaFirewall);
                 _celularPorPuente = false;
                 string notaPuente;
@@ -306,13 +306,13 @@ namespace VelmeRa
         /// </summary>
         private static List<string> ObtenerIpsLan(out string principal) {
             List<(string Ip, bool Fisica, bool ConPuerta)> candidatas = new List<(string Ip, bool Fisica, bool ConPuerta)>();
-            string ruta = null;
+            string ipRuta = null;
             try {
                 // Connecting a UDP socket sends no packet. It only makes the OS choose the
                 // outgoing interface, which gives the local IP of the default route.
                 using (Socket sock = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp)) {
                     sock.Connect("8.8.8.8", 53);
-                    ruta = (sock.LocalEndPoint as IPEndPoint)?.Address.ToString();
+                    ipRuta = (sock.LocalEndPoint as IPEndPoint)?.Address.ToString();
                 }
             } catch {}
             try {
@@ -333,10 +333,10 @@ namespace VelmeRa
             } catch {}
             // Order of preference: a physical adapter on the default route, then a physical one
             // with a gateway, any physical one, the route IP, any IP, and finally loopback.
-            principal = candidatas.Where(t => t.Fisica && t.Ip == ruta).Select(t => t.Ip).FirstOrDefault()
+            principal = candidatas.Where(t => t.Fisica && t.Ip == ipRuta).Select(t => t.Ip).FirstOrDefault()
                 ?? candidatas.Where(t => t.Fisica && t.ConPuerta).Select(t => t.Ip).FirstOrDefault()
                 ?? candidatas.Where(t => t.Fisica).Select(t => t.Ip).FirstOrDefault()
-                ?? candidatas.Where(t => t.Ip == ruta).Select(t => t.Ip).FirstOrDefault()
+                ?? candidatas.Where(t => t.Ip == ipRuta).Select(t => t.Ip).FirstOrDefault()
                 ?? candidatas.Select(t => t.Ip).FirstOrDefault()
                 ?? "127.0.0.1";
             // The main IP goes first and duplicates are dropped. An IP that several adapters share
@@ -479,7 +479,7 @@ namespace VelmeRa
         /// Accept loop: one pool work item per connection. Stopping _tcp makes AcceptTcpClient
         /// throw, which ends the loop.
         /// </summary>
-        private void Loop() {
+        private void BucleAceptar() {
             while (_run) {
                 TcpClient cli;
                 try { cli = _tcp.AcceptTcpClient(); } catch { break; }
@@ -515,9 +515,9 @@ namespace VelmeRa
                         if (string.IsNullOrEmpty(cabeceras)) return;
                         // Only the request line is used: method, target and version separated by
                         // spaces. Headers and any body are ignored.
-                        string[] linea = cabeceras.Split(new[] { "\r\n" }, StringSplitOptions.None)[0].Split(' ');
-                        if (linea.Length < 2) return;
-                        string destino = linea[1];
+                        string[] partes = cabeceras.Split(new[] { "\r\n" }, StringSplitOptions.None)[0].Split(' ');
+                        if (partes.Length < 2) return;
+                        string destino = partes[1];
                         string path = destino;
                         string query = "";
                         int k = destino.IndexOf('?');
@@ -1163,8 +1163,8 @@ namespace VelmeRa
             byte[] cuerpo = Encoding.UTF8.GetBytes(r.Cuerpo ?? "");
             string cab = "HTTP/1.1 " + r.Status.ToString() + " " + Reason(r.Status) + "\r\nContent-Type: " + r.Tipo
                 + "\r\nContent-Length: " + cuerpo.Length.ToString() + "\r\nCache-Control: no-store\r\nConnection: close\r\n\r\n";
-            byte[] bc = Encoding.ASCII.GetBytes(cab);
-            s.Write(bc, 0, bc.Length);
+            byte[] bytesCab = Encoding.ASCII.GetBytes(cab);
+            s.Write(bytesCab, 0, bytesCab.Length);
             if (cuerpo.Length != 0) s.Write(cuerpo, 0, cuerpo.Length);
             s.Flush();
         }
